@@ -280,8 +280,8 @@ Please see http://www.toolauthor.example/projects/ for updates.
 			// after it, so the exit code reflects only the leaf.
 			for (int i = 0; i < chain.ChainElements.Count; i++) {
 
-				// The same X2 object is refilled for each chain element.
-				X2.Import(chain.ChainElements[i].Certificate.GetRawCertData());
+				// X2 is made anew from each chain element's raw data.
+				X2 = new X509Certificate2(chain.ChainElements[i].Certificate.GetRawCertData());
 				certstatus = FormatCertificate(X2);
 				if(!certstatus) {
 					pass = false;
