@@ -85,9 +85,16 @@ namespace chkssl {
 
 			// The port is always appended, so a host argument that already carries ":port" or a
 			// path ends up with a second colon or with the port after the path.
-			var request = WebRequest.Create("https://" + opt_url + ":" + opt_port);
+			// A host that can't be resolved or reached, or a URI that can't be made, prints the
+			// error and exits with 1.
+			try {
+				var request = WebRequest.Create("https://" + opt_url + ":" + opt_port);
 
-			request.GetResponse();
+				request.GetResponse();
+			} catch (Exception e) {
+				Console.WriteLine(e.Message);
+				Environment.Exit(1);
+			}
 
 		} //main
 
@@ -200,7 +207,7 @@ Please see http://www.toolauthor.example/projects/ for updates.
 
 
 
-		static bool FormatCertificate(X509Certificate2 X2) {
+		static bool FormatCertificate(X509Certificate2 X2, bool nameMatch) {
 
 			bool pass = false;
 
@@ -209,7 +216,7 @@ Please see http://www.toolauthor.example/projects/ for updates.
 			string certFormat = "{0,-8} {1,-23} {2,-23} {3}";
 			Console.WriteLine(certFormat, "-------", "-----------------------", "----------------------", "---------");
 
-			bool X2Status = CustomVerify(X2);
+			bool X2Status = CustomVerify(X2) && nameMatch;
 
 			if (X2Status) {
 				Console.Write("VALID    ");
@@ -229,6 +236,10 @@ Please see http://www.toolauthor.example/projects/ for updates.
 
 			if (!(X2Status)) {
 				CustomVerifyErrText(X2);
+			}
+
+			if (!nameMatch) {
+				Console.WriteLine("Policy error: " + SslPolicyErrors.RemoteCertificateNameMismatch);
 			}
 
 			if (opt_showCertDetails) {
@@ -276,13 +287,13 @@ Please see http://www.toolauthor.example/projects/ for updates.
 
 			bool pass = true;
 			bool certstatus = false;
-			// Element 0 is the server's own certificate; without the chain option the loop stops
-			// after it, so the exit code reflects only the leaf.
+			// Element 0 is the server's own certificate, the only one that must match the host; without
+			// the chain option the loop stops after it, so the exit code reflects only the leaf.
 			for (int i = 0; i < chain.ChainElements.Count; i++) {
 
 				// X2 is made anew from each chain element's raw data.
 				X2 = new X509Certificate2(chain.ChainElements[i].Certificate.GetRawCertData());
-				certstatus = FormatCertificate(X2);
+				certstatus = FormatCertificate(X2, i > 0 || (sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) == 0);
 				if(!certstatus) {
 					pass = false;
 				}
@@ -297,7 +308,7 @@ Please see http://www.toolauthor.example/projects/ for updates.
 
 			// The process exits from inside the TLS handshake callback, so GetResponse in Main
 			// never returns and the exit code comes from here: 0 when every printed certificate
-			// built a valid chain, 1 otherwise.
+			// built a valid chain and the leaf matches the host, 1 otherwise.
 			if(pass) {
 				Environment.Exit(0);
 			} else {
