@@ -229,12 +229,11 @@ Please see http://www.toolauthor.example/projects/ for updates.
 			// Days left are whole days from local midnight today to the expiry time, rounded; for
 			// example, expiry at 18:00 in 10 days gives Convert.ToInt32(10.75) = 11. An expired
 			// certificate shows a negative number.
-			DateTime date = Convert.ToDateTime(X2.NotAfter);
 			Console.Write("{0,-23} {1,-23} {2,9}",
-				X2.NotBefore, X2.NotAfter, Convert.ToInt32((date - DateTime.Today).TotalDays));
+				X2.NotBefore, X2.NotAfter, Convert.ToInt32((X2.NotAfter - DateTime.Today).TotalDays));
 			Console.WriteLine("\n");
 
-			if (!(X2Status)) {
+			if (!X2Status) {
 				CustomVerifyErrText(X2);
 			}
 
@@ -283,7 +282,7 @@ Please see http://www.toolauthor.example/projects/ for updates.
 			Console.WriteLine("\n");
 
 
-			X509Certificate2 X2 = new X509Certificate2();
+			X509Certificate2 X2;
 
 			bool pass = true;
 			bool certstatus = false;
